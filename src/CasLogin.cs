@@ -105,7 +105,7 @@ namespace Renlera.Common
                 {
                     try
                     {
-                        int icode = int.Parse(strs[0]);
+                        int.Parse(strs[0]);
                     }
                     catch
                     {
@@ -137,15 +137,15 @@ namespace Renlera.Common
             try
             {
                 string installId = ApplicationContext.Instance.PasInfo.InstallId;
-                object[] result2 = Mapping.DealPub("CasAuthenticate", new object[]{1,
+                object[] objRetVals = Mapping.DealPub("CasAuthenticate", new object[]{1,
 					icCode,certNo,passWord,installId,string.Empty});
 
-                if ((int)result2[0] == 0)
-                    result = result2[1].ToString();
-                else if ((int)result2[0] == -2)
-                    errMsg = "错误编号：-010072，错误信息：" + result2[1].ToString();
+                if ((int)objRetVals[0] == 0)
+                    result = objRetVals[1].ToString();
+                else if ((int)objRetVals[0] == -2)
+                    errMsg = "错误编号：-010072，错误信息：" + objRetVals[1].ToString();
                 else
-                    oldqp = "-010031\n" + result2[1].ToString();
+                    oldqp = "-010031\n" + objRetVals[1].ToString();
             }
             catch (Exception exc)
             {
@@ -178,29 +178,29 @@ namespace Renlera.Common
 
                 if ((int)result[0] == 0)
                 {
-                    BaseOperatorInfo bsuerInfo = (BaseOperatorInfo)result[1];
+                    BaseOperatorInfo baseUserInfo = (BaseOperatorInfo)result[1];
 
-                    if (bsuerInfo is OperatorInfo)
+                    if (baseUserInfo is OperatorInfo)
                     {//料件保税用户
-                        OperatorInfo userInfo = (OperatorInfo)bsuerInfo;
-                        loginInfo.subSysInfo = ((BaseOperatorInfo)userInfo).BghAuthInfo.InitString;
+                        OperatorInfo userInfo = (OperatorInfo)baseUserInfo;
+                        loginInfo.subSysInfo = userInfo.BghAuthInfo.InitString;
                         // Built as a two-digit unit type, "||", then the operator type; unit type
                         // 3 and operator type 1 give "03||1".
-                        loginInfo.cardType = ((int)((BaseCopInfo)userInfo.CopInfo).UnitType).ToString("00") + "||" + ((int)((BaseOperatorInfo)userInfo).OperatorType).ToString();
+                        loginInfo.cardType = ((int)userInfo.CopInfo.UnitType).ToString("00") + "||" + ((int)userInfo.OperatorType).ToString();
 
-                        loginInfo.entInfo = ((BaseCopInfo)userInfo.CopInfo).InitString;
+                        loginInfo.entInfo = userInfo.CopInfo.InitString;
 
                         if (entInfo != string.Empty)
                         {
                             Regex re = new Regex(@"\|\|");
-                            string[] strTmp = re.Split(((Renlera.Common.User.BaseCopInfo)userInfo.CopInfo).InitString);
+                            string[] strTmp = re.Split(userInfo.CopInfo.InitString);
                             // The sixth "||" field is checked for "$". With fewer than six fields
                             // this throws, the catch below handles it, and the login fails.
                             if (strTmp[5].IndexOf("$") != -1)//且属于公保企业所下共有的员工
                                 loginInfo.entInfo = entInfo; //公保企业  
                         }
 
-                        loginInfo.userInfo = ((BaseOperatorInfo)userInfo).InitString;
+                        loginInfo.userInfo = userInfo.InitString;
 
                         loginInfo.groupInfo = userInfo.GroupInfo.InitString;
 
@@ -218,16 +218,16 @@ namespace Renlera.Common
                     }
                     else
                     {//代理保税操作员
-                        Renlera.Common.User.DepOperatorInfo userInfo = (Renlera.Common.User.DepOperatorInfo)bsuerInfo;
+                        DepOperatorInfo userInfo = (DepOperatorInfo)baseUserInfo;
                         loginInfo.cardType = ((int)userInfo.DepInfo.UnitType).ToString("00") + "||" + ((int)userInfo.OperatorType).ToString();
                         loginInfo.entInfo = userInfo.DepInfo.InitString;
 
-                        loginInfo.userInfo = ((BaseOperatorInfo)userInfo).InitString;
+                        loginInfo.userInfo = userInfo.InitString;
                     }
 
                     loginInfo.SessionId = result[2].ToString();
                     ApplicationContext.Instance.SessionId = loginInfo.SessionId;
-                    ApplicationContext.Instance.UserInfo = bsuerInfo;
+                    ApplicationContext.Instance.UserInfo = baseUserInfo;
 
                     ClientInfo clientInfo = (ClientInfo)result[3];
 
@@ -297,7 +297,7 @@ namespace Renlera.Common
             //从IC/IKEY卡获取登录信息
             string cardID = string.Empty;
 
-            string temCert = string.Empty;
+            string savedManualInfo = string.Empty;
 
 
             // The password is compared before the card is opened, so a wrong password never
@@ -336,7 +336,7 @@ namespace Renlera.Common
             {
                 // This path does not return, so the flow falls through to CasAuthenticate, which
                 // replaces this message.
-                message = "读卡失败，请确认读卡设备没有异常后进行登录！" + (ex).Message;
+                message = "读卡失败，请确认读卡设备没有异常后进行登录！" + ex.Message;
             }
             finally
             {
@@ -345,11 +345,11 @@ namespace Renlera.Common
 
             // CasAuthenticate rewrites manualInfo on success and clears it on some failures. The
             // saved value is restored only on success.
-            temCert = loginInfo.manualInfo;
+            savedManualInfo = loginInfo.manualInfo;
 
             if (CasAuthenticate(loginInfo, out message))
             {
-                loginInfo.manualInfo = temCert;//恢复原料备案
+                loginInfo.manualInfo = savedManualInfo;//恢复原料备案
 
                 return true;
             }
