@@ -82,10 +82,10 @@ namespace Renlera.Common
 			// Both directions work on the row at the current position of the shared binding
 			// context. CommBindingContext must be set first, and with no current row nothing is
 			// copied.
-			if(((CurrencyManager)CommBindingContext[Entity]).Position < 0)
+			if(CommBindingContext[Entity].Position < 0)
 				return;
 
-			DataRow myDr=((DataRowView)Entity.DefaultView[((CurrencyManager)CommBindingContext[Entity]).Position]).Row;
+			DataRow myDr=Entity.DefaultView[CommBindingContext[Entity].Position].Row;
 			Renlera.Common.SmartControl.scTextBox Ctrl;
 			string FieldName;
 			IDictionaryEnumerator myEnumerator = ControlList.GetEnumerator();
@@ -192,10 +192,10 @@ namespace Renlera.Common
 
 		public static void Entity2View(Hashtable ControlList,DataTable Entity)
 		{
-			if(((CurrencyManager)CommBindingContext[Entity]).Position < 0)
+			if(CommBindingContext[Entity].Position < 0)
 				return;
 
-			DataRow myDr=((DataRowView)Entity.DefaultView[((CurrencyManager)CommBindingContext[Entity]).Position]).Row;
+			DataRow myDr=Entity.DefaultView[CommBindingContext[Entity].Position].Row;
 
 			Renlera.Common.SmartControl.scTextBox Ctrl;
 			string ColName;
@@ -247,8 +247,7 @@ namespace Renlera.Common
 
 		public static string IKeyRunErrInfo(int errCode)
 		{
-			string errInfo;
-			errInfo=string.Empty;
+			string errInfo=string.Empty;
 			IKeyAPI.GetErrMsg(errCode,ref errInfo);
 			return errInfo;
 		}
@@ -516,7 +515,7 @@ namespace Renlera.Common
                         loginInfo.manualInfo = entInfos[6].Trim();
 
                         //调pub层的DealAccessRecord函数，添加接入记录
-                        object[] objRetVals = Mapping.DealPub("DealAccessRecord", new object[] { 
+                        Mapping.DealPub("DealAccessRecord", new object[] { 
                             new string[]{loginInfo.userCardId,loginInfo.entId,loginInfo.subSysInfo,loginInfo.groupInfo,loginInfo.entInfo,loginInfo.userInfo}});
 
                     }
@@ -675,10 +674,10 @@ namespace Renlera.Common
         /// <returns></returns>
         public static bool IsSingleInstance()
         {
-            string companyId = Renlera.Framework.ApplicationContext.Instance.PasInfo.CustomsCode.ToString();
+            string customsCode = Renlera.Framework.ApplicationContext.Instance.PasInfo.CustomsCode.ToString();
             // A customs code shorter than four characters skips the lookup and is treated as a
             // single instance.
-            if (companyId == null || companyId.Length < 4)
+            if (customsCode == null || customsCode.Length < 4)
             {
                 return true;
             }
@@ -687,7 +686,7 @@ namespace Renlera.Common
                 string customsFlagStatus = string.Empty;
                 try
                 {
-                    customsFlagStatus = CommFunc.GetCustomsFlagStatus(companyId);
+                    customsFlagStatus = CommFunc.GetCustomsFlagStatus(customsCode);
                 }
                 catch
                 {
@@ -865,8 +864,6 @@ namespace Renlera.Common
                 }
                 #endregion
 
-                string signInfo = string.Empty;
-
                 // On failure, the output parameter carries the error text instead of a signature,
                 // so callers must check the return value before using it.
                 if ((intJudge = IKeyAPI.SignData(data, ref signData)) != 0)
@@ -902,8 +899,6 @@ namespace Renlera.Common
                     return false;
                 }
                 #endregion
-
-                string signInfo = string.Empty;
 
                 if ((intJudge = IKeyAPI.SignPemData(data, ref signData)) != 0)
                 {
@@ -1245,9 +1240,7 @@ namespace Renlera.Common
         /// <returns>申报地关区信息</returns>
         public static DataTable GetDecCustomsInfo(string customsCode)
         {
-            DataTable retDataTable = null;
-
-            retDataTable = Para.DumpManager.Instance.GetDecCustomsInfo(customsCode);
+            DataTable retDataTable = Para.DumpManager.Instance.GetDecCustomsInfo(customsCode);
 
             // The code is added to the filter without quotes, so it is compared as a number. No
             // matching row throws an index error.
@@ -1296,19 +1289,18 @@ namespace Renlera.Common
                         errMsg = "-010021\n无法正确读取到预录入系统服务器配置信息，请拔打当地海关数据分中心热线或示例服务中心热线！\nQuickPass应用服务器配置信息[QPSConfig]缺少配置信息";
                         return false;
                     }
-                    int count = 0;
-                    count = Int32.Parse(QPSConfig[0]);
-                    count = Int32.Parse(QPSConfig[1]);
-                    count = Int32.Parse(QPSConfig[2]);
+                    Int32.Parse(QPSConfig[0]);
+                    Int32.Parse(QPSConfig[1]);
+                    Int32.Parse(QPSConfig[2]);
 
                     Regex regex_split = new Regex("[,]");
                     string[] customscodes = regex_split.Split(QPSConfig[3]);
                     foreach (string code in customscodes)
-                        count = Int32.Parse(code);
+                        Int32.Parse(code);
 
-                    count = Int32.Parse(QPSConfig[4]);
+                    Int32.Parse(QPSConfig[4]);
                 }
-                catch (Exception exp)
+                catch (Exception)
                 {
                     errMsg = "-010022\n无法正确读取到预录入系统服务器配置信息，请拔打当地海关数据分中心热线或示例服务中心热线！\nQuickPass应用服务器配置信息[QPSConfig]错误";
                     return false;
