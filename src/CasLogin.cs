@@ -334,9 +334,9 @@ namespace Renlera.Common
             }
             catch (Exception ex)
             {
-                // This path does not return, so the flow falls through to CasAuthenticate, which
-                // replaces this message.
                 message = "读卡失败，请确认读卡设备没有异常后进行登录！" + ex.Message;
+
+                return false;
             }
             finally
             {

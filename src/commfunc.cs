@@ -175,7 +175,7 @@ namespace Renlera.Common
 							// text in this fixed pattern.
 							myDr[FieldName] = System.DateTime
 								.Parse(((Renlera.Common.SmartControl.scDateTextBox)Ctrl).Value)
-								.ToString("yyyyMMddHHTmmss000");
+								.ToString("yyyyMMddHHmmss000");
 						}
 						else
 						{
@@ -528,12 +528,12 @@ namespace Renlera.Common
                         loginInfo.groupInfo = string.Empty;
                         loginInfo.manualInfo = string.Empty;
                         // On a non-zero status, the second line carries the server's error text. A
-                        // one-line failure reply leaves errMsg empty and still returns true.
+                        // one-line failure reply leaves errMsg empty and also returns false.
                         if (entInfos.Length > 1)
                         {
                             errMsg = "-010025\n预录入系统获取到您企业信息出现异常，拔打当地海关数据分中心热线或示例服务中心热线！\n" + entInfos[1].Trim();
-                            flag = false;
                         }
+                        flag = false;
                     }
             }
             catch (Exception ex)

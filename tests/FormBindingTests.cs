@@ -25,6 +25,7 @@ namespace Renlera.Common.Tests
             Box<scCodeTextBox>(panel, "txtMainTRADE_CODE");
             Box<scScaleTextBox>(panel, "txtMainAMOUNT");
             Box<scDateTextBox>(panel, "txtMainI_DATE");
+            Box<scDateTextBox>(panel, "txtMainD_DATE");
             Hashtable list = CommFunc.BuildList(panel);
 
             DataTable entity = new DataTable();
@@ -32,7 +33,8 @@ namespace Renlera.Common.Tests
             entity.Columns.Add("TRADE_CODE", typeof(string));
             entity.Columns.Add("AMOUNT", typeof(decimal));
             entity.Columns.Add("I_DATE", typeof(DateTime));
-            entity.Rows.Add("示例", "3122480001", 12.5m, new DateTime(2024, 1, 31));
+            entity.Columns.Add("D_DATE", typeof(string));
+            entity.Rows.Add("示例", "3122480001", 12.5m, new DateTime(2024, 1, 31), "2024-01-31 08:30:15");
             CommFunc.CommBindingContext = new BindingContext();
 
             CommFunc.Entity2View(list, entity);
@@ -41,7 +43,7 @@ namespace Renlera.Common.Tests
             CommFunc.FindControl(list, "COP_NAME").Text = "其他";
 
             CommFunc.View2Entity(list, entity);
-            Assert.Equal(new object[] { "其他", "3122480001", 7.25m, new DateTime(2024, 1, 31) }, entity.Rows[0].ItemArray);
+            Assert.Equal(new object[] { "其他", "3122480001", 7.25m, new DateTime(2024, 1, 31), "20240131083015000" }, entity.Rows[0].ItemArray);
 
             ((scScaleTextBox)CommFunc.FindControl(list, "AMOUNT")).Value = "x";
             CommFunc.View2Entity(list, entity);
